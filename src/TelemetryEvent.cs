@@ -23,12 +23,12 @@ namespace LANNOLIX.Telemetry
         [JsonIgnore] public bool IsServerOnlyEvent { get; set; } = false;
 
         /// <summary>
-        /// The caching path stores what this returns; the default stores the event itself, not a
-        /// copy.
+        /// The caching path stores what this returns: an IRequireSpecialCachingEvent's
+        /// CreateCachedEvent(), else the event itself, not a copy.
         /// </summary>
         public virtual TelemetryEvent GetCachableVersion()
         {
-            return this;
+            return this is IRequireSpecialCachingEvent special ? special.CreateCachedEvent() : this;
         }
     }
 }

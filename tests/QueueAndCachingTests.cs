@@ -4,6 +4,18 @@ namespace LANNOLIX.Telemetry.Tests
 {
     public class QueueAndCachingTests
     {
+        private class HeavyEvent : CustomEvent, IRequireSpecialCachingEvent
+        {
+            public HeavyEvent() : base("Heavy", Verbosity.Quiet)
+            {
+            }
+
+            public TelemetryEvent CreateCachedEvent()
+            {
+                return new CustomEvent("HeavyCached", Data, Verbosity.Quiet);
+            }
+        }
+
         [Fact]
         public void UpdateFiresReadyEventsAndKeepsOnlyThoseThatStay()
         {
@@ -46,5 +58,17 @@ namespace LANNOLIX.Telemetry.Tests
             Assert.Equal(new object[] { 2, 1, 3, 4 }, endpoint.Events.ConvertAll(e => e.Data["EventOrderedId"]));
         }
 
+        [Fact]
+        public void AnEventWithSpecialCachingIsFlushedAsItsReplacement()
+        {
+            var endpoint = new RecordingEndpoint();
+            var manager = new TelemetryManager("1.2.3", _ => { }, endpoint);
+            manager.Send(new HeavyEvent());
+            manager.CacheEvents = true;
+            manager.Send(new HeavyEvent());
+            manager.FlushCachedEvents();
+
+            Assert.Equal(new[] { "Heavy", "HeavyCached" }, endpoint.Names);
+        }
     }
 }
