@@ -24,11 +24,18 @@ namespace LANNOLIX.Telemetry
 
         /// <summary>
         /// The caching path stores what this returns: an IRequireSpecialCachingEvent's
-        /// CreateCachedEvent(), else the event itself, not a copy.
+        /// CreateCachedEvent(), else a copy with its own Data, so sending the same event again
+        /// does not overwrite the metadata of the one already cached.
         /// </summary>
         public virtual TelemetryEvent GetCachableVersion()
         {
-            return this is IRequireSpecialCachingEvent special ? special.CreateCachedEvent() : this;
+            if (this is IRequireSpecialCachingEvent special)
+            {
+                return special.CreateCachedEvent();
+            }
+            var copy = (TelemetryEvent)MemberwiseClone();
+            copy.Data = new Dictionary<string, object>(Data);
+            return copy;
         }
     }
 }

@@ -59,6 +59,21 @@ namespace LANNOLIX.Telemetry.Tests
         }
 
         [Fact]
+        public void AnEventThatStaysInTheQueueIsCachedWithTheMetadataOfEachFiring()
+        {
+            var endpoint = new RecordingEndpoint();
+            var manager = new TelemetryManager("1.2.3", _ => { }, endpoint);
+            manager.AddToQueue(new CustomQueuedTelemetryEvent("Repeat", Verbosity.Quiet)
+                { ShouldIStayInQueueAfterFiringCallback = () => true });
+            manager.CacheEvents = true;
+            manager.Update();
+            manager.Update();
+            manager.FlushCachedEvents();
+
+            Assert.Equal(new object[] { 1, 2 }, endpoint.Events.ConvertAll(e => e.Data["EventOrderedId"]));
+        }
+
+        [Fact]
         public void AnEventWithSpecialCachingIsFlushedAsItsReplacement()
         {
             var endpoint = new RecordingEndpoint();
