@@ -154,7 +154,7 @@ namespace LANNOLIX.Telemetry
             }
             // Metadata is stamped at Send time, so cached events keep their original time and
             // order number when flushed later.
-            var timestamp = System.DateTime.Now.ToUniversalTime();
+            var timestamp = DateTime.Now.ToUniversalTime();
             AddMetadata(telemetryEvent.Data, timestamp);
 
             if (CacheEvents)
